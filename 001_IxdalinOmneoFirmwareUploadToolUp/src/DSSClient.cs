@@ -1,4 +1,3 @@
-using Ixdalin.CAP.OCP.Common;
 using Ixdalin.CAP.OCP.Data;
 using Ixdalin.CAP.OCP.Proxies;
 using Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS;

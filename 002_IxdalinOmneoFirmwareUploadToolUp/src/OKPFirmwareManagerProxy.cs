@@ -1,9 +1,7 @@
 using System;
 using Ixdalin.CAP.OCP.Data;
-using Ixdalin.CAP.OCP.Property;
 using Ixdalin.CAP.OCP.Proxies;
 using Ixdalin.Omneo.Helpers;
-using Ixdalin.Omneo.OCP.Proxies;
 using Oca.Occ.DataTypes;
 using Oca.Occ.DataTypes.Framework;
 using Oca.Ocf;
@@ -18,7 +16,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
         /// <summary>
         /// OKP classID
         /// </summary>
-        private static readonly OcpClassID OKPFIRMWAREMANAGER_CLASSID = FirmwareManagerProxy.ClassID;
+        private static readonly OcpClassID OKPFIRMWAREMANAGER_CLASSID = OcpFirmwareManagerProxy.ClassID;
 
         /// <summary>
         /// Start OKP image update command

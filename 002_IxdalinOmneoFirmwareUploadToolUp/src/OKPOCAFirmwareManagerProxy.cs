@@ -4,12 +4,8 @@ using Oca.Occ.DataTypes.Framework;
 using Oca.Occ.ControlClasses.Managers;
 using Oca.Ocf;
 using Oca.Occ.DataTypes.Management;
-using Oca.Occ.Framework;
-using Oca.Occ.DataTypes.Gpio;
-using Oca.Occ.Gpio;
 using Oca.Occ.Proxies.Managers;
 using System.Diagnostics;
-using Oca.Occ.ControlClasses.Framework;
 
 namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
     {

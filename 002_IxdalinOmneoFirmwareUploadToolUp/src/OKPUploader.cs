@@ -9,21 +9,19 @@ using Ixdalin.Omneo.DataTypes;
 using Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp;
 using Ixdalin.Omneo.Helpers;
 using Ixdalin.Omneo.HostInterface.Interfaces;
-using Ixdalin.Omneo.Proxies;
 using Oca.HostInterface.Interfaces;
 using Oca.Occ.DataTypes;
 using Oca.Occ.DataTypes.Framework;
 using Oca.Occ.DataTypes.Management;
 using Oca.Occ.Proxies.Managers;
 using Oca.Ocf;
-using Oca.Ocp1.Constants;
 
 namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 {
     /// <summary>
     /// A component upload interface for those of OKP devices
     /// </summary>
-    public abstract class OKPUploader : Ixdalin.Omneo.Helpers.BaseClass
+    public abstract class OKPUploader : Ixdalin.Omneo.Helpers.BaseClass, IFirmwareImageUploader, IFirmwareUploadManagerUser
     {
         #region Constants
 
