@@ -114,7 +114,7 @@ namespace DeviceStandIn
                     new Thread(Serve) { IsBackground = true }.Start(client);
                 }
             }
-            catch (Exception exception) when (exception is SocketException || exception is ObjectDisposedException)
+            catch (Exception exception) when (exception is SocketException || exception is ObjectDisposedException || exception is InvalidOperationException)
             {
             }
         }
