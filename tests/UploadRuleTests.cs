@@ -76,5 +76,24 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void OkpUploadEndsFailedWhenTheDeviceDropsTheConnectionMidTransfer()
+        {
+            FirmwareDevice device = UploadHost.StartDevice("okp", "ocp", "bootloader");
+            OKPClient uploader = UploadHost.Prepare(new OKPClient(), new ExampleUploadManager("127.0.0.1", (UInt16)device.Port, "_ocp-updt._tcp."), device.Port, UploadHost.Image(20000));
+
+            // Stopped right after the first packet was sent: the uploader is waiting for its
+            // acknowledgement.
+            UploadRun run = UploadHost.Run(uploader, 10, () =>
+            {
+                if (device.Image.Length > 0)
+                {
+                    device.Stop();
+                }
+            });
+
+            Assert.True(run.Ended);
+            Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
+        }
     }
 }

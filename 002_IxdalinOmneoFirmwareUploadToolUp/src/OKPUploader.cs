@@ -1002,8 +1002,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
         /// </summary>
         private void WaitForStatusReceived()
         {
-            // Only the OCP registration types wait for the acknowledgement here; any other type
-            // marks the upload failed and finishes without ending the session.
+            // Only the OCP registration types wait for the acknowledgement here.
             if ("_ocp-updt._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                 "_ocp._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
             {
@@ -1014,8 +1013,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 
                 DateTime a_now = DateTime.Now;
                 // The 20-second window is restarted after each acknowledged packet. If the session
-                // drops or the window runs out, the state is kept and this method returns without
-                // doing anything on every later call.
+                // drops or the window runs out, the upload fails without ending the session.
                 if (OcpCommandHandlerController.Instance.IsSessionIDValid(m_ocpSessionID) && (a_now - m_startWaitReceivedTime).TotalMilliseconds <= WAIT_RECEIVED_TIME_OUT)
                 {
                     OKPFirmwareManagerProxy.OcpOKPFirmwareManagerState a_state = m_ocpFirmwareManagerProxy.GetState();
@@ -1041,12 +1039,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                         }
                     }
                 }
-            }
-            else
-            {
-                m_bFailed = true;
-                m_uploadState = UploadState.Finished;
-                OcfHostInterface.LogError("Failed to receive ack for packet {0} ", m_packetNumber);
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Finished;
+                    OcfHostInterface.LogError("Failed to receive ack for packet {0} ", m_packetNumber);
+                }
             }
         }
 
