@@ -40,45 +40,16 @@ namespace Oca.HostInterface.Interfaces
 
 namespace Oca.Ocf
 {
-    public struct OcaSessionID : IEquatable<OcaSessionID>
+    /// <summary>
+    /// A session's number; equal numbers are the same session.
+    /// </summary>
+    public readonly record struct OcaSessionID(Int32 Value)
     {
         public static readonly OcaSessionID Invalid = new OcaSessionID(0);
-
-        public OcaSessionID(Int32 value)
-        {
-            Value = value;
-        }
-
-        public Int32 Value { get; }
-
-        public Boolean Equals(OcaSessionID other)
-        {
-            return Value == other.Value;
-        }
-
-        public override Boolean Equals(Object obj)
-        {
-            return obj is OcaSessionID && Equals((OcaSessionID)obj);
-        }
-
-        public override Int32 GetHashCode()
-        {
-            return Value;
-        }
 
         public override String ToString()
         {
             return Value.ToString();
-        }
-
-        public static Boolean operator ==(OcaSessionID left, OcaSessionID right)
-        {
-            return left.Equals(right);
-        }
-
-        public static Boolean operator !=(OcaSessionID left, OcaSessionID right)
-        {
-            return !left.Equals(right);
         }
     }
 

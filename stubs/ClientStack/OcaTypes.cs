@@ -6,15 +6,8 @@ using Oca.Occ.DataTypes.Framework;
 
 namespace Oca.Occ.DataTypes
 {
-    public struct OcaUint8
+    public readonly record struct OcaUint8(Byte Value)
     {
-        public OcaUint8(Byte value)
-        {
-            Value = value;
-        }
-
-        public Byte Value { get; }
-
         public static implicit operator OcaUint8(Byte value)
         {
             return new OcaUint8(value);
@@ -26,15 +19,8 @@ namespace Oca.Occ.DataTypes
         }
     }
 
-    public struct OcaUint16
+    public readonly record struct OcaUint16(UInt16 Value)
     {
-        public OcaUint16(UInt16 value)
-        {
-            Value = value;
-        }
-
-        public UInt16 Value { get; }
-
         public static implicit operator OcaUint16(UInt16 value)
         {
             return new OcaUint16(value);
@@ -46,15 +32,8 @@ namespace Oca.Occ.DataTypes
         }
     }
 
-    public struct OcaUint32
+    public readonly record struct OcaUint32(UInt32 Value)
     {
-        public OcaUint32(UInt32 value)
-        {
-            Value = value;
-        }
-
-        public UInt32 Value { get; }
-
         public static implicit operator OcaUint32(UInt32 value)
         {
             return new OcaUint32(value);

@@ -18,45 +18,16 @@ namespace Ixdalin.CAP.OCP.IBonjourServices
 
 namespace Ixdalin.CAP.OCP.Data
 {
-    public struct SessionID : IEquatable<SessionID>
+    /// <summary>
+    /// A session's number; equal numbers are the same session.
+    /// </summary>
+    public readonly record struct SessionID(Int32 Value)
     {
         public static readonly SessionID INVALID = new SessionID(0);
-
-        public SessionID(Int32 value)
-        {
-            Value = value;
-        }
-
-        public Int32 Value { get; }
-
-        public Boolean Equals(SessionID other)
-        {
-            return Value == other.Value;
-        }
-
-        public override Boolean Equals(Object obj)
-        {
-            return obj is SessionID && Equals((SessionID)obj);
-        }
-
-        public override Int32 GetHashCode()
-        {
-            return Value;
-        }
 
         public override String ToString()
         {
             return Value.ToString();
-        }
-
-        public static Boolean operator ==(SessionID left, SessionID right)
-        {
-            return left.Equals(right);
-        }
-
-        public static Boolean operator !=(SessionID left, SessionID right)
-        {
-            return !left.Equals(right);
         }
     }
 
