@@ -1,4 +1,4 @@
-// Stand-in for the maker's client stack (its OMNEO types): only what the uploaders use.
+// Stand-in for the maker's client stack (the Ixdalin.Omneo.DataTypes and HostInterface types): only what the uploaders use.
 using System;
 using System.Buffers.Binary;
 using Oca.Occ.DataTypes;
