@@ -442,8 +442,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
         }
 
         /// <summary>
-        /// Disposes only the proxies that are still held. Open sessions are closed in End, not
-        /// here.
+        /// Detaches the event handlers and disposes the proxies that are still held. Open sessions
+        /// are closed in End, not here.
         /// </summary>
         protected override void Dispose(Boolean disposing)
         {
@@ -453,6 +453,13 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 {
                     if (disposing)
                     {
+                        OcpCommandHandlerController.Instance.ConnectionLost -= new EventHandler<Ixdalin.CAP.OCP.ConnectionLostEventArgs>(OnOcpConnectionLost);
+                        OcaCommandHandlerController.Instance.ConnectionLost -= new EventHandler<Oca.Ocf.ConnectionLostEventArgs>(OnOcaConnectionLost);
+                        if (m_firmwareUploadManager != null)
+                        {
+                            m_firmwareUploadManager.DeviceDiscovered -= new EventHandler<DiscoveredDeviceEventArgs>(OnDeviceDiscovered);
+                        }
+
                         if (m_ocpFirmwareManagerProxy != null)
                         {
                             m_ocpFirmwareManagerProxy.Dispose();
@@ -643,6 +650,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                     // true in the shown code.
                     m_bStartedUpInBootloader = false;
                 }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed Device mode {3}", ComponentType, HostOrIpAddress, Port, dssMode);
+                }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                        FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -674,7 +687,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 else
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
+                    m_uploadState = UploadState.Ending;
                     OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed Device mode {3}", ComponentType, HostOrIpAddress, Port, dssMode);
                 }
             }
@@ -689,7 +702,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
         /// <summary>
         /// Sleeps in 500 ms steps until WAIT_RECONNECT_TIME_OUT has passed, and only then tries to
-        /// connect. A failed OCP reconnect retries on every later step with no upper time limit.
+        /// connect. A failed OCP reconnect retries on every later step, and the upload fails once
+        /// INITIAL_CONNECT_TIME_OUT more has passed without the device coming back.
         /// </summary>
         private void WaitForReconnect()
         {
@@ -701,7 +715,13 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
             DateTime dt = DateTime.Now;
             Double dWaitingTime = (dt - m_startWaitReconnectTime).TotalMilliseconds;
 
-            if (dWaitingTime > WAIT_RECONNECT_TIME_OUT)
+            if (dWaitingTime > WAIT_RECONNECT_TIME_OUT + INITIAL_CONNECT_TIME_OUT)
+            {
+                m_bFailed = true;
+                m_uploadState = UploadState.Ending;
+                OcfHostInterface.LogError("Could not reconnect to upload {0} on {1}:{2}", ComponentType, HostOrIpAddress, Port);
+            }
+            else if (dWaitingTime > WAIT_RECONNECT_TIME_OUT)
             {
                 if ("_ocp-updt._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                     "_ocp._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -725,7 +745,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                        FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
                 {
                     // The OCA types only log and sleep here. The step stays in this state until
-                    // OnDeviceDiscovered changes m_registrationType to an OCP type.
+                    // OnDeviceDiscovered changes m_registrationType to an OCP type, or the
+                    // reconnect window above runs out.
                     OcfHostInterface.LogInfo("Wait for the registration type to change to bootloader (current {0}) during WaitForReconnect on {1}:{2}", m_registrationType, HostOrIpAddress, Port);
                     Thread.Sleep(500); //  Wait for half a second
                 }
@@ -791,7 +812,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
         }
 
         /// <summary>
-        /// Polls every 500 ms until the device reports Updating.
+        /// Polls every 500 ms until the device reports Updating. The upload fails when it does not
+        /// within WAIT_UPDATING_TIME_OUT.
         /// </summary>
         private void WaitForStateUpdating()
         {
@@ -808,8 +830,6 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
                 DateTime dt = DateTime.Now;
 
-                // After the window expires this branch does nothing and the state never changes,
-                // so this state has no failing exit.
                 if ((dt - m_startWaitUpdatingTime).TotalMilliseconds <= WAIT_UPDATING_TIME_OUT)
                 {
                     DSSFirmwareManagerProxy.OcpDSSFirmwareManagerState dssState = m_ocpFirmwareManagerProxy.GetState();
@@ -824,6 +844,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                     {
                         Thread.Sleep(500); //  Wait for half a second
                     }
+                }
+                else
+                {
+                    OcfHostInterface.LogWarning("Device on {0}:{1} not in updating state", HostOrIpAddress, Port, WAIT_UPDATING_TIME_OUT / 1000);
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
@@ -854,6 +880,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                         Thread.Sleep(500); //  Wait for half a second
                     }
                 }
+                else
+                {
+                    OcfHostInterface.LogWarning("Device on {0}:{1} not in updating state", HostOrIpAddress, Port, WAIT_UPDATING_TIME_OUT / 1000);
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                }
             }
             else
             {
@@ -875,8 +907,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 Debug.Assert(m_ocpFirmwareManagerProxy != null);
                 Debug.Assert(SessionID.INVALID != m_ocpSessionID);
 
-                // If the session has been lost, nothing is sent and the state stays SendingData.
-                // The step repeats with no time limit.
+                // If the session has been lost, nothing is sent and the upload fails.
                 if (OcpCommandHandlerController.Instance.IsSessionIDValid(m_ocpSessionID))
                 {
                     // Equals the remaining byte count. For example, 3000 bytes of which 2048 were
@@ -909,6 +940,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                     {
                         m_uploadState = UploadState.WaitForStatusReceived;
                     }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Connection lost while sending {0} to {1}:{2}", ComponentType, HostOrIpAddress, Port);
                 }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
@@ -945,6 +982,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                     {
                         m_uploadState = UploadState.WaitForStatusReceived;
                     }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Connection lost while sending {0} to {1}:{2}", ComponentType, HostOrIpAddress, Port);
                 }
             }
             else
@@ -1007,7 +1050,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 else
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
+                    m_uploadState = UploadState.Ending;
                     OcfHostInterface.LogError("Failed to receive ack for packet {0} ", m_packetNumber);
                 }
             }
@@ -1048,8 +1091,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 else
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
-                    OcfHostInterface.LogError("Failed to receive ack for packet {0} moving to state Finished ", m_packetNumber);
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Failed to receive ack for packet {0} moving to state Ending ", m_packetNumber);
                 }
             }
         }
@@ -1057,7 +1100,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
         /// <summary>
         /// Sends the expected CRC of the whole image. The device compares it. A mismatch or any
-        /// non-OK status fails the upload without calling EndDSSImageData.
+        /// non-OK status fails the upload, and End still closes the transfer and the session.
         /// </summary>
         private void VerifyData()
         {
@@ -1074,7 +1117,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 if (OcpStatus.STATUS_OK != ocpStatus)
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
+                    m_uploadState = UploadState.Ending;
                     OcfHostInterface.LogError("Verification of {0} for {1} to {2}:{3} failed. Result = {4}", ComponentType, ComponentType, HostOrIpAddress, Port, ocpStatus);
                 }
                 else
@@ -1097,7 +1140,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 if (OcaStatus.OK != ocaStatus)
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
+                    m_uploadState = UploadState.Ending;
                     OcfHostInterface.LogError("Verification of {0} for {1} to {2}:{3} failed. Result = {4}", ComponentType, ComponentType, HostOrIpAddress, Port, ocaStatus);
                 }
                 else
@@ -1134,8 +1177,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                     // the timeout.
                     if (SessionID.INVALID != m_ocpSessionID)
                     {
-                        // A new proxy is created on every poll and the previous one is replaced
-                        // without Dispose.
+                        // A new proxy is created on every poll and the previous one is disposed.
+                        m_ocpFirmwareManagerProxy?.Dispose();
                         m_ocpFirmwareManagerProxy = new DSSFirmwareManagerProxy(m_ocpSessionID);
                         DSSFirmwareManagerProxy.OcpDSSFirmwareManagerState dssState = m_ocpFirmwareManagerProxy.GetState();
                         if (DSSFirmwareManagerProxy.OcpDSSFirmwareManagerState.STATUS_OPERATIONAL == dssState)
@@ -1151,7 +1194,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 else
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
+                    m_uploadState = UploadState.Ending;
                     OcfHostInterface.LogError("Device did not start properly {0} on {1}:{2}", ComponentType, HostOrIpAddress, Port);
                 }
             }
@@ -1162,6 +1205,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 {
                     if (OcaSessionID.Invalid != m_ocaSessionID)
                     {
+                        m_ocaFirmwareManagerProxy?.Dispose();
                         m_ocaFirmwareManagerProxy = new DSSOCAFirmwareManagerProxy(m_ocaSessionID);
                         DSSOCAFirmwareManagerState dssState = m_ocaFirmwareManagerProxy.GetState();
                         if (DSSOCAFirmwareManagerState.Operational == dssState)
@@ -1177,14 +1221,15 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 else
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
+                    m_uploadState = UploadState.Ending;
                     OcfHostInterface.LogError("Device did not start properly {0} on {1}:{2}", ComponentType, HostOrIpAddress, Port);
                 }
             }
         }
         /// <summary>
-        /// Closes the image transfer and the session for the active protocol. It runs after both
-        /// success and send failure. For an unknown type it only moves to Finished.
+        /// Closes the image transfer and the session for the active protocol. It runs after success
+        /// and after any failure once a session was opened. For an unknown type it only moves to
+        /// Finished.
         /// </summary>
         private void End()
         {
