@@ -111,6 +111,59 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
         }
 
         /// <summary>
+        /// Sends one packet of image data
+        /// </summary>
+        /// <param name="id">Packet number</param>
+        /// <param name="imageData">Packet data</param>
+        /// <returns>Status</returns>
+        public OcaStatus AddOKPImageData(OcaUint32 id, OcaBlob imageData)
+        {
+            OcaStatus retVal = OcaStatus.ProcessingFailed;
+            var methodId = new OcaMethodID(OKPOCAFirmwareManagerClassID.FieldCount, ADD_OKP_IMAGE_DATA);
+            int index = 0;
+            var writer = ((OcaCommandHandler)OcaCommandHandlerController.Instance).GetWriter(SessionID);
+
+            if (writer != null)
+            {
+                // The packet number, then the blob as its size and its bytes.
+                OcaUint8[] outgoingData = new OcaUint8[writer.GetSize(id) + writer.GetSize(imageData.DataSize) + writer.GetSize(imageData.GetData())];
+                writer.Write(id, outgoingData, ref index);
+                writer.Write(imageData.DataSize, outgoingData, ref index);
+                writer.Write(imageData.GetData(), outgoingData, ref index);
+                OcaUint8 status;
+                OcaUint8[] response;
+                retVal = SendCommandWithResponse(methodId, 0x02, outgoingData, out status, out response);
+            }
+
+            return retVal;
+        }
+
+        /// <summary>
+        /// Has the device check the whole image against the crc
+        /// </summary>
+        /// <param name="crc">Crc of the whole image</param>
+        /// <returns>Status</returns>
+        public OcaStatus VerifyOKPImage(OcaBlob crc)
+        {
+            OcaStatus retVal = OcaStatus.ProcessingFailed;
+            var methodId = new OcaMethodID(OKPOCAFirmwareManagerClassID.FieldCount, VERIFY_OKP_IMAGE_DATA);
+            int index = 0;
+            var writer = ((OcaCommandHandler)OcaCommandHandlerController.Instance).GetWriter(SessionID);
+
+            if (writer != null)
+            {
+                OcaUint8[] outgoingData = new OcaUint8[writer.GetSize(crc.DataSize) + writer.GetSize(crc.GetData())];
+                writer.Write(crc.DataSize, outgoingData, ref index);
+                writer.Write(crc.GetData(), outgoingData, ref index);
+                OcaUint8 status;
+                OcaUint8[] response;
+                retVal = SendCommandWithResponse(methodId, 0x01, outgoingData, out status, out response);
+            }
+
+            return retVal;
+        }
+
+        /// <summary>
         /// Ends the OKP active image update
         /// </summary>
         /// <returns>Status</returns>
@@ -121,7 +174,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             OcaUint8 status;
             OcaUint8[] response;
             // Unlike the OCP variant, this waits for a response and returns its status.
-            OcaStatus retVal = SendCommandWithResponse(methodId, 0x01, new OcaUint8[] { }, out status, out response);
+            OcaStatus retVal = SendCommandWithResponse(methodId, 0x00, new OcaUint8[] { }, out status, out response);
             return retVal;
         }
 

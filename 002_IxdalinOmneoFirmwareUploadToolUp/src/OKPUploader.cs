@@ -425,8 +425,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 {
                     case UploadState.Idle:
                         // The connection-lost handlers and the discovery handler are subscribed
-                        // here, at the start of the run, and only the Finished state removes them.
-                        // A run that never reaches Finished keeps them attached.
+                        // here, at the start of the run, and the Finished state or Dispose removes
+                        // them.
                         OcpCommandHandlerController.Instance.ConnectionLost += OnOcpConnectionLost;
                         ((OcaCommandHandler)OcaCommandHandlerController.Instance).ConnectionLost += OnOcaConnectionLost;
                         m_waitForReconfirmSent = 0;
@@ -521,6 +521,20 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 {
                     if (disposing)
                     {
+                        OcpCommandHandlerController.Instance.ConnectionLost -= OnOcpConnectionLost;
+                        ((OcaCommandHandler)OcaCommandHandlerController.Instance).ConnectionLost -= OnOcaConnectionLost;
+                        if (null != m_firmwareUploadManager)
+                        {
+                            m_firmwareUploadManager.DeviceDiscovered -= OnDeviceDiscovered;
+                        }
+                        if (SessionID.INVALID != m_ocpSessionID)
+                        {
+                            OcpCommandHandlerController.Instance.Disconnect(m_ocpSessionID);
+                        }
+                        if (OcaSessionID.Invalid != m_ocaSessionID)
+                        {
+                            OcaCommandHandlerController.Instance.Disconnect(m_ocaSessionID);
+                        }
                         if (null != m_ocpFirmwareManagerProxy)
                         {
                             m_ocpFirmwareManagerProxy.Dispose();
@@ -692,8 +706,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 // the bootloader and will drop the connection, so the proxy is released and the
                 // reconnect is awaited.
                 OKPFirmwareManagerProxy.OKP_DEVICE_MODE a_currentOKPImageUpdateMode = m_ocpFirmwareManagerProxy.StartOKPImageUpdate();
-                // If the device reports neither mode, the state stays at Starting and the request
-                // is sent again on the next call.
+                // If the device reports neither mode, the upload fails.
                 if (OKPFirmwareManagerProxy.OKP_DEVICE_MODE.OKP_APPLICATION_MODE == a_currentOKPImageUpdateMode)
                 {
                     // Is transiting now
@@ -713,6 +726,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     {
                         NotifyUploadStatus(FirmwareUploadStatus.Upgrading);
                     }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed Device mode {3}", ComponentType, HostOrIpAddress, Port, a_currentOKPImageUpdateMode);
                 }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
@@ -758,6 +777,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                         NotifyUploadStatus(FirmwareUploadStatus.Upgrading);
                     }
                 }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Starting upload {0} on {1}:{2} failed Device mode {3}", ComponentType, HostOrIpAddress, Port, a_currentOKPImageUpdateMode);
+                }
             }
             else
             {
@@ -782,8 +807,15 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             DateTime a_now = DateTime.Now;
             double a_timeElapsed = (a_now - m_startWaitReconnectTime).TotalMilliseconds;
             // No reconnect is tried until 40 seconds have passed since this wait began; until then
-            // each call only sleeps for 500 ms.
-            if (a_timeElapsed > WAIT_RECONNECT_TIME_OUT)
+            // each call only sleeps for 500 ms. When the device is not back within the connect
+            // time out after that, the upload fails.
+            if (a_timeElapsed > WAIT_RECONNECT_TIME_OUT + INITIAL_CONNECT_TIME_OUT)
+            {
+                m_bFailed = true;
+                m_uploadState = UploadState.Ending;
+                OcfHostInterface.LogError("Could not reconnect to upload {0} on {1}:{2}", ComponentType, HostOrIpAddress, Port);
+            }
+            else if (a_timeElapsed > WAIT_RECONNECT_TIME_OUT)
             {
                 if ("_ocp-updt._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                     "_ocp._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -808,7 +840,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 {
                     // For OCA, this branch never leaves WaitingForReconnect. Only
                     // OnDeviceDiscovered, by changing m_registrationType, can send the next call
-                    // down a different branch.
+                    // down a different branch, until the time out above fails the upload.
                     OcfHostInterface.LogInfo("Wait for the registration type to change to bootloader (current {0}) during WaitForReconnect on {1}:{2}", m_registrationType, HostOrIpAddress, Port);
                     // Give some time to browse
                     Thread.Sleep(500);
@@ -885,8 +917,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 }
 
                 DateTime a_now = DateTime.Now;
-                // Once the 10-second window has passed, the state is kept, so later calls do
-                // nothing.
+                // Once the 10-second window has passed, the upload fails.
                 if ((a_now - m_startWaitUpdatingTime).TotalMilliseconds <= WAIT_UPDATING_TIME_OUT)
                 {
                     OKPFirmwareManagerProxy.OcpOKPFirmwareManagerState a_state = m_ocpFirmwareManagerProxy.GetState();
@@ -899,6 +930,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     {
                         Thread.Sleep(500); // Wait for 500ms and look again
                     }
+                }
+                else
+                {
+                    OcfHostInterface.LogWarning("Device on {0}:{1} not in updating state", HostOrIpAddress, Port, 10);
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
@@ -916,9 +953,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 if ((a_now - m_startWaitUpdatingTime).TotalMilliseconds <= WAIT_UPDATING_TIME_OUT)
                 {
                     OKPOCAFirmwareManagerState a_state = m_ocaFirmwareManagerProxy.GetState();
-                    // If the device does not reach the updating state within 10 seconds, the state
-                    // is kept and later calls do nothing, because no failure path is taken from
-                    // here.
+                    // If the device does not reach the updating state within 10 seconds, the
+                    // upload fails.
                     if (OKPOCAFirmwareManagerState.Updating == a_state)
                     {
                         OcfHostInterface.LogInfo("STATUS_UPDATING received from {0}:{1}", HostOrIpAddress, Port);
@@ -928,6 +964,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     {
                         Thread.Sleep(500); // Wait for 500ms and look again
                     }
+                }
+                else
+                {
+                    OcfHostInterface.LogWarning("Device on {0}:{1} not in updating state", HostOrIpAddress, Port, 10);
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else
@@ -987,6 +1029,51 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                         m_uploadState = UploadState.WaitForStatusReceived;
                     }
                 }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Connection lost while sending {0} to {1}:{2}", ComponentType, HostOrIpAddress, Port);
+                }
+            }
+            else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
+                     FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
+            {
+                Debug.Assert(null != m_ocaFirmwareManagerProxy);
+                Debug.Assert(OcaSessionID.Invalid != m_ocaSessionID);
+
+                if (OcaCommandHandlerController.Instance.IsSessionIDValid(m_ocaSessionID))
+                {
+                    m_bytesToSend = (uint)(m_data.Length - m_bytesSent);
+                    if (MAX_NUMBER_OF_BYTES_PER_PACKET < m_bytesToSend)
+                    {
+                        m_bytesToSend = MAX_NUMBER_OF_BYTES_PER_PACKET;
+                    }
+
+                    byte[] a_dataBuffer = new Byte[m_bytesToSend];
+                    Array.Copy(m_data, m_bytesSent, a_dataBuffer, 0, m_bytesToSend);
+
+                    m_packetNumber++;
+                    OcaStatus a_sendResult = m_ocaFirmwareManagerProxy.AddOKPImageData((OcaUint32)m_packetNumber, new OcaBlob(a_dataBuffer));
+
+                    if (OcaStatus.OK != a_sendResult)
+                    {
+                        m_bFailed = true;
+                        m_uploadState = UploadState.Ending;
+                        OcfHostInterface.LogError("Could not asynchronously send out packet {0} for {1} to {2}:{3} status {4}", m_packetNumber, ComponentType, HostOrIpAddress, Port, a_sendResult);
+                        m_startAddImageDataCommandTime = DateTime.MinValue;
+                    }
+                    else
+                    {
+                        m_uploadState = UploadState.WaitForStatusReceived;
+                    }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Connection lost while sending {0} to {1}:{2}", ComponentType, HostOrIpAddress, Port);
+                }
             }
             else
             {
@@ -1002,7 +1089,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
         /// </summary>
         private void WaitForStatusReceived()
         {
-            // Only the OCP registration types wait for the acknowledgement here.
+            // The OCP and OCA registration types wait for the acknowledgement here.
             if ("_ocp-updt._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                 "_ocp._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
             {
@@ -1013,7 +1100,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 
                 DateTime a_now = DateTime.Now;
                 // The 20-second window is restarted after each acknowledged packet. If the session
-                // drops or the window runs out, the upload fails without ending the session.
+                // drops or the window runs out, the upload fails and End closes the session.
                 if (OcpCommandHandlerController.Instance.IsSessionIDValid(m_ocpSessionID) && (a_now - m_startWaitReceivedTime).TotalMilliseconds <= WAIT_RECEIVED_TIME_OUT)
                 {
                     OKPFirmwareManagerProxy.OcpOKPFirmwareManagerState a_state = m_ocpFirmwareManagerProxy.GetState();
@@ -1042,7 +1129,41 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 else
                 {
                     m_bFailed = true;
-                    m_uploadState = UploadState.Finished;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Failed to receive ack for packet {0} ", m_packetNumber);
+                }
+            }
+            else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
+                     FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
+            {
+                if (DateTime.MinValue == m_startWaitReceivedTime)
+                {
+                    m_startWaitReceivedTime = DateTime.Now;
+                }
+
+                DateTime a_now = DateTime.Now;
+                if (OcaCommandHandlerController.Instance.IsSessionIDValid(m_ocaSessionID) && (a_now - m_startWaitReceivedTime).TotalMilliseconds <= WAIT_RECEIVED_TIME_OUT)
+                {
+                    OKPOCAFirmwareManagerState a_state = m_ocaFirmwareManagerProxy.GetState();
+                    if (OKPOCAFirmwareManagerState.Received == a_state)
+                    {
+                        m_bytesSent += (int)m_bytesToSend;
+                        NotifyUploadProgress(ProgressCalculator.CalculateProgress(0, DATA_TRANSPORT_PROGRESS_PART, m_bytesSent, m_data.Length));
+                        if (m_bytesSent == m_data.Length)
+                        {
+                            m_uploadState = UploadState.VerifyingData;
+                        }
+                        else
+                        {
+                            m_uploadState = UploadState.SendingData;
+                            m_startWaitReceivedTime = DateTime.MinValue;
+                        }
+                    }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                     OcfHostInterface.LogError("Failed to receive ack for packet {0} ", m_packetNumber);
                 }
             }
@@ -1053,7 +1174,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
         /// </summary>
         private void VerifyData()
         {
-            // For registration types other than the OCP ones the state is not changed, so
+            // For registration types other than the OCP and OCA ones the state is not changed, so
             // ExecuteUploadStep keeps calling this method.
             if ("_ocp-updt._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                 "_ocp._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -1071,6 +1192,22 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 }
 
                 // Go to next state regardless of the result
+                m_uploadState = UploadState.WaitForStateOperational;
+            }
+            else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
+                     FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
+            {
+                Debug.Assert(null != m_ocaFirmwareManagerProxy);
+                Debug.Assert(m_bytesSent == m_data.Length);
+
+                OcfHostInterface.LogInfo("Verifying {0} image on {1}:{2}", ComponentType, HostOrIpAddress, Port);
+                OcaStatus result = m_ocaFirmwareManagerProxy.VerifyOKPImage(new OmneoCrc(new OcaUint32(m_crc)));
+                if (OcaStatus.OK != result)
+                {
+                    m_bFailed = true;
+                    OcfHostInterface.LogError("Verification of {0} for {1} to {2}:{3} failed. Result = {4}", ComponentType, ComponentType, HostOrIpAddress, Port, result);
+                }
+
                 m_uploadState = UploadState.WaitForStateOperational;
             }
         }
@@ -1091,14 +1228,13 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             if ("_ocp-updt._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                 "_ocp._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
             {
-                // Once the one-minute window has passed, the state is kept and this method does
-                // nothing on each later call.
+                // Once the one-minute window has passed, the upload fails.
                 if ((a_now - m_startOperationalTime).TotalMilliseconds <= WAIT_OPERATIONAL_TIME_OUT)
                 {
                     if (SessionID.INVALID != m_ocpSessionID)
                     {
-                        // A new proxy is created on every poll; the one it replaces is not
-                        // disposed here.
+                        // A new proxy is created on every poll; the one it replaces is disposed.
+                        m_ocpFirmwareManagerProxy?.Dispose();
                         m_ocpFirmwareManagerProxy = new OKPFirmwareManagerProxy(m_ocpSessionID);
                         OKPFirmwareManagerProxy.OcpOKPFirmwareManagerState a_firmwareManagerState = m_ocpFirmwareManagerProxy.GetState();
                         if (OKPFirmwareManagerProxy.OcpOKPFirmwareManagerState.STATUS_OPERATIONAL == a_firmwareManagerState)
@@ -1112,16 +1248,21 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                         }
                     }
                 }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Device did not start properly {0} on {1}:{2}", ComponentType, HostOrIpAddress, Port);
+                }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||
                      FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
             {
                 if ((a_now - m_startOperationalTime).TotalMilliseconds <= WAIT_OPERATIONAL_TIME_OUT)
                 {
-                    // This OCA branch checks the OCP session ID, not m_ocaSessionID, before it
-                    // polls over the OCA session.
-                    if (SessionID.INVALID != m_ocpSessionID)
+                    if (OcaSessionID.Invalid != m_ocaSessionID)
                     {
+                        m_ocaFirmwareManagerProxy?.Dispose();
                         m_ocaFirmwareManagerProxy = new OKPOCAFirmwareManagerProxy(m_ocaSessionID);
                         var a_firmwareManagerState = m_ocaFirmwareManagerProxy.GetState();
                         if (OKPOCAFirmwareManagerState.Operational == a_firmwareManagerState)
@@ -1133,6 +1274,12 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                             Thread.Sleep(3000); // Wait for 3 seconds and look again
                         }
                     }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                    OcfHostInterface.LogError("Device did not start properly {0} on {1}:{2}", ComponentType, HostOrIpAddress, Port);
                 }
             }
             else
