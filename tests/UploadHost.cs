@@ -1,10 +1,16 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Hashing;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using DeviceStandIn;
 using Example;
 using Ixdalin.Omneo.FirmwareUploadTool;
+using Ixdalin.Stubs;
 
 namespace Tests
 {
@@ -73,5 +79,50 @@ namespace Tests
             }
             return run;
         }
+    }
+
+    /// <summary>
+    /// An OCP device that starts every update in its bootloader, takes every call and always
+    /// reports the same firmware manager state: one that stays out of step with the uploader.
+    /// </summary>
+    internal sealed class StuckDevice
+    {
+        private readonly TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
+
+        public StuckDevice(Byte state)
+        {
+            m_listener.Start();
+            new Thread(() =>
+            {
+                Byte[] request;
+                using (NetworkStream stream = m_listener.AcceptTcpClient().GetStream())
+                {
+                    try
+                    {
+                        while ((request = FrameLink.Read(stream)) != null)
+                        {
+                            Methods.Enqueue(request[2]);
+                            if (request[3] == 0)
+                            {
+                                FrameLink.Write(stream, request[2] == 70 ? new Byte[] { 0, 1, 0 } : request[2] == 75 ? new Byte[] { 0, 1, state } : new Byte[] { 0, 0 });
+                            }
+                        }
+                    }
+                    catch (IOException)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public Int32 Port
+        {
+            get { return ((IPEndPoint)m_listener.LocalEndpoint).Port; }
+        }
+
+        /// <summary>
+        /// The method index of each call, in order.
+        /// </summary>
+        public ConcurrentQueue<Int32> Methods { get; } = new ConcurrentQueue<Int32>();
     }
 }

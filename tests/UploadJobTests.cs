@@ -53,6 +53,18 @@ namespace Tests
                 device.Stop();
             }
         }
+
+        [Fact]
+        public void OkpClientOverOcaInItsBootloaderDeliversTheWholeImage()
+        {
+            FirmwareDevice device = UploadHost.StartDevice("okp", "oca", "bootloader");
+            Byte[] image = UploadHost.Image(2500);
+            using (OKPClient uploader = UploadHost.Prepare(new OKPClient(), new ExampleUploadManager("127.0.0.1", (UInt16)device.Port, "_oca._tcp."), device.Port, image))
+            {
+                AssertDelivered(device, image, 26, UploadHost.Run(uploader));
+            }
+            device.Stop();
+        }
     }
 
     /// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using DeviceStandIn;
 using Example;
 using Ixdalin.Omneo.FirmwareUploadTool;
@@ -48,11 +50,16 @@ namespace Tests
             Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
         }
 
-        [Fact]
-        public void DssDeviceInErrorModeOverOcaEndsFailed()
+        [Theory]
+        [InlineData("dss", "oca")]
+        [InlineData("dss", "ocp")]
+        [InlineData("okp", "oca")]
+        [InlineData("okp", "ocp")]
+        public void DeviceInErrorModeEndsFailed(String kind, String protocol)
         {
-            FirmwareDevice device = UploadHost.StartDevice("dss", "oca", "error");
-            UploadRun run = UploadHost.Run(UploadHost.Prepare(new DSSClient(), new ExampleUploadManager("127.0.0.1", (UInt16)device.Port, "_oca._tcp."), device.Port, UploadHost.Image(10)));
+            FirmwareDevice device = UploadHost.StartDevice(kind, protocol, "error");
+            IFirmwareImageUploader uploader = kind == "dss" ? new DSSClient() : new OKPClient();
+            UploadRun run = UploadHost.Run(UploadHost.Prepare(uploader, new ExampleUploadManager("127.0.0.1", (UInt16)device.Port, "_" + protocol + "._tcp."), device.Port, UploadHost.Image(10)));
 
             Assert.True(run.Ended);
             Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
@@ -94,6 +101,80 @@ namespace Tests
 
             Assert.True(run.Ended);
             Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
+        }
+
+        /// <summary>
+        /// 0x43: the device never reports Updating; 0x40: it never acknowledges a packet. The
+        /// upload fails and still ends the image update (method 74).
+        /// </summary>
+        [Theory]
+        [InlineData("dss", 0x43)]
+        [InlineData("okp", 0x43)]
+        [InlineData("okp", 0x40)]
+        public void UploadEndsFailedWhenTheDeviceStaysInOneState(String kind, Byte state)
+        {
+            StuckDevice device = new StuckDevice(state);
+            IFirmwareImageUploader uploader = kind == "dss" ? new DSSClient() : new OKPClient();
+            UploadRun run = UploadHost.Run(UploadHost.Prepare(uploader, new ExampleUploadManager("127.0.0.1", (UInt16)device.Port, "_ocp-updt._tcp."), device.Port, UploadHost.Image(2500)), 40);
+
+            Assert.True(run.Ended);
+            Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
+            Assert.True(SpinWait.SpinUntil(() => device.Methods.Contains(74), 5000));
+        }
+    }
+
+    /// <summary>
+    /// Classes of their own, so that their long waits run beside the other tests.
+    /// </summary>
+    public class OkpOperationalWaitTests
+    {
+        [Fact]
+        public void OkpUploadEndsFailedWhenTheDeviceIsNotBackAfterVerification()
+        {
+            FirmwareDevice device = UploadHost.StartDevice("okp", "ocp", "bootloader");
+            OKPClient uploader = UploadHost.Prepare(new OKPClient(), new ExampleUploadManager("127.0.0.1", (UInt16)device.Port, "_ocp-updt._tcp."), device.Port, UploadHost.Image(2500));
+
+            UploadRun run = UploadHost.Run(uploader, 75, () =>
+            {
+                if (device.Verified)
+                {
+                    device.Stop();
+                }
+            });
+
+            Assert.True(run.Ended);
+            Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
+        }
+    }
+
+    public class ReconnectWaitTests
+    {
+        /// <summary>
+        /// The DSS device never comes back from its reboot; the OKP device comes back in its
+        /// bootloader, but no announcement tells the uploader so.
+        /// </summary>
+        [Fact]
+        public void UploadEndsFailedWhenTheDeviceIsNotBackAfterItsReboot()
+        {
+            FirmwareDevice dssDevice = UploadHost.StartDevice("dss", "ocp", "application");
+            FirmwareDevice okpDevice = UploadHost.StartDevice("okp", "oca", "application");
+            Int32 dssSteps = 0;
+            Task<UploadRun> dssRun = Task.Run(() => UploadHost.Run(UploadHost.Prepare(new DSSClient(), new ExampleUploadManager("127.0.0.1", (UInt16)dssDevice.Port, "_ocp._tcp."), dssDevice.Port, UploadHost.Image(10)), 180, () =>
+            {
+                // The fourth step is Start, which sends the device into its reboot.
+                if (++dssSteps == 4)
+                {
+                    dssDevice.Stop();
+                }
+            }));
+            UploadRun okpRun = UploadHost.Run(UploadHost.Prepare(new OKPClient(), new ExampleUploadManager("127.0.0.1", (UInt16)okpDevice.Port, "_oca._tcp."), okpDevice.Port, UploadHost.Image(10)), 180);
+
+            foreach (UploadRun run in new[] { dssRun.Result, okpRun })
+            {
+                Assert.True(run.Ended);
+                Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
+            }
+            okpDevice.Stop();
         }
     }
 }
