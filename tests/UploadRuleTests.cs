@@ -154,7 +154,7 @@ namespace Tests
         /// bootloader, but no announcement tells the uploader so.
         /// </summary>
         [Fact]
-        public void UploadEndsFailedWhenTheDeviceIsNotBackAfterItsReboot()
+        public async Task UploadEndsFailedWhenTheDeviceIsNotBackAfterItsReboot()
         {
             FirmwareDevice dssDevice = UploadHost.StartDevice("dss", "ocp", "application");
             FirmwareDevice okpDevice = UploadHost.StartDevice("okp", "oca", "application");
@@ -169,7 +169,7 @@ namespace Tests
             }));
             UploadRun okpRun = UploadHost.Run(UploadHost.Prepare(new OKPClient(), new ExampleUploadManager("127.0.0.1", (UInt16)okpDevice.Port, "_oca._tcp."), okpDevice.Port, UploadHost.Image(10)), 180);
 
-            foreach (UploadRun run in new[] { dssRun.Result, okpRun })
+            foreach (UploadRun run in new[] { await dssRun, okpRun })
             {
                 Assert.True(run.Ended);
                 Assert.Equal(FirmwareUploadStatus.Failed, run.Statuses.Last());
