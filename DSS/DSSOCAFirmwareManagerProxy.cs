@@ -84,7 +84,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
             // The second argument is the parameter count, zero here since the parameter array is
             // empty.
             OcaStatus ocaStatus = SendCommandWithResponse(methodID, (OcaUint8)0, new OcaUint8[0], out status, out rxParams);
-            if ((ocaStatus == OcaStatus.OCA_STATUS_OK) && ((byte)status == 1))
+            if ((ocaStatus == OcaStatus.OK) && ((byte)status == 1))
             {
                 OcaUint8 tmp;
                 int index = 0;
@@ -191,7 +191,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
             OcaStatus ocaStatus = SendCommandWithResponse(methodID, (OcaUint8)0, new OcaUint8[0], out status, out rxParams);
             // A state is read only when the call succeeded and the device reports one parameter;
             // otherwise Error is returned.
-            if ((ocaStatus == OcaStatus.OCA_STATUS_OK) && ((byte)status == 1))
+            if ((ocaStatus == OcaStatus.OK) && ((byte)status == 1))
             {
                 OcaUint8 tmp;
                 int index = 0;

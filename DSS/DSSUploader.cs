@@ -780,7 +780,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
                 OcpStatus ocpStatus = m_ocpFirmwareManagerProxy.BeginDSSComponentUpdate(ComponentType, imageSize);
 
-                if (OcpStatus.STATUS_OK == ocpStatus)
+                if (OcpStatus.OCP_OK == ocpStatus)
                 {
                     OcfHostInterface.LogInfo("BeginDSSComponentUpdate sent successfully for {0}  of  imageSize = {1}", ComponentType, imageSize);
                     m_uploadState = UploadState.WaitingForStateUpdating;
@@ -1114,7 +1114,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
                 OcpStatus ocpStatus = m_ocpFirmwareManagerProxy.VerifyDSSImage(m_crc);
 
-                if (OcpStatus.STATUS_OK != ocpStatus)
+                if (OcpStatus.OCP_OK != ocpStatus)
                 {
                     m_bFailed = true;
                     m_uploadState = UploadState.Ending;

@@ -96,7 +96,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             var commandData = new byte[1];
             byte[] responseData = null;
 
-            // Stays OKP_ERROR_MODE whenever the command does not return OCASTATUS_OK, so callers
+            // Stays OKP_ERROR_MODE whenever the command does not return OCP_OK, so callers
             // cannot tell a failed send from a device in error mode.
             var okpReturnStatus = OKP_DEVICE_MODE.OKP_ERROR_MODE;
 
@@ -108,7 +108,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 
             var method = new OcpMethodID(OKPFIRMWAREMANAGER_CLASSID, OKPFIRMWAREMANAGER_STARTOKPIMAGEUPDATE_METHODID);
             var status = SendCommandWithResponse(method, commandData, out responseData);
-            if (status == OcpStatus.OCASTATUS_OK)
+            if (status == OcpStatus.OCP_OK)
             {
                 // Byte 0 of the response is skipped and byte 1 holds the mode; a response shorter
                 // than two bytes throws IndexOutOfRangeException here.
@@ -173,7 +173,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             var method = new OcpMethodID(OKPFIRMWAREMANAGER_CLASSID, OKPFIRMWAREMANAGER_ADDOKPIMAGEDATA_METHODID);
             OcpStatus status = SendCommandWithResponse(method, commandData, out responseData);
 
-            if (status == OcpStatus.OCASTATUS_OK)
+            if (status == OcpStatus.OCP_OK)
                 return true;
             else
                 return false;
@@ -241,7 +241,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             }
 
             var status = SendCommandWithResponse(method, commandData, out responseData);
-            if (status == OcpStatus.OCASTATUS_OK)
+            if (status == OcpStatus.OCP_OK)
             {
                 // As with StartOKPImageUpdate, the state is in the second response byte and a
                 // shorter response throws.

@@ -585,7 +585,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             }
             if (a_parametersValid)
             {
-                NotifyUploadStatus(FirmwareUploadStatus.Upgrading);
+                NotifyUploadStatus(FirmwareUploadStatus.Uploading);
                 m_uploadState = UploadState.Connecting;
             }
             else
@@ -650,7 +650,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     {
                         OcfHostInterface.LogWarning("Firmware manager == NULL");
                     }
-                    OcaConnectParameters a_connectParameters = new Oca.Ocp1.Ocp1ConnectParameters(new OcaString(HostOrIpAddress), new OcaUint16((ushort)Port), Oca.HostInterface.Interfaces.SocketNetworkProtocolType.TCP, a_ocaDeviceBrowser, new OcaString(HostOrIpAddress), new OcaBoolean(Secure), new OcaString(a_pskIdentity));
+                    OcaConnectParameters a_connectParameters = new Oca.Ocp1.Ocp1ConnectParameters(new OcaString(HostOrIpAddress), new OcaUint16((ushort)Port), Oca.HostInterface.Interfaces.SocketNetworkProtocolType.Tcp, a_ocaDeviceBrowser, new OcaString(HostOrIpAddress), new OcaBoolean(Secure), new OcaString(a_pskIdentity));
                     m_ocaSessionID = OcaCommandHandlerController.Instance.Connect(FirmwareUploadManagerHelpers.FWUT_OCA_NETWORK_ONO, a_connectParameters);
 
                     if (OcaSessionID.Invalid != m_ocaSessionID)
@@ -724,7 +724,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     m_bStartedUpInBootloader = true;
                     if (OcpComponent.OKP_LOGIC == ComponentType)
                     {
-                        NotifyUploadStatus(FirmwareUploadStatus.Upgrading);
+                        NotifyUploadStatus(FirmwareUploadStatus.Uploading);
                     }
                 }
                 else
@@ -774,7 +774,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     m_bStartedUpInBootloader = true;
                     if (OcpComponent.OKP_LOGIC == ComponentType)
                     {
-                        NotifyUploadStatus(FirmwareUploadStatus.Upgrading);
+                        NotifyUploadStatus(FirmwareUploadStatus.Uploading);
                     }
                 }
                 else
@@ -886,7 +886,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 
                 // Execute the OKP Image Update
                 var result = m_ocaFirmwareManagerProxy.BeginOKPImageUpdate((OcaComponent)(ushort)ComponentType);
-                if (result == OcaStatus.OCA_OK)
+                if (result == OcaStatus.OK)
                 {
                     OcfHostInterface.LogInfo("BeginOKPComponentUpdate sent successfully for {0}", ComponentType);
                     m_uploadState = UploadState.WaitingForStateUpdating;
@@ -1345,8 +1345,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             }
             else
             {
-                NotifyUploadStatus(FirmwareUploadStatus.Done);
-                // Progress 100 is reported only on success, after the Done status.
+                NotifyUploadStatus(FirmwareUploadStatus.Updated);
+                // Progress 100 is reported only on success, after the Updated status.
                 NotifyUploadProgress(100);
             }
 
@@ -1367,7 +1367,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 }
                 else
                 {
-                    NotifyUploadStatus(FirmwareUploadStatus.Done);
+                    NotifyUploadStatus(FirmwareUploadStatus.Updated);
                 }
             }
         }

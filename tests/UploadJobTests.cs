@@ -89,7 +89,7 @@ namespace Tests
                 UploadRun run = UploadHost.Run(uploader, 90);
 
                 Assert.True(run.Ended);
-                Assert.Equal(FirmwareUploadStatus.Done, run.Statuses.Last());
+                Assert.Equal(FirmwareUploadStatus.Updated, run.Statuses.Last());
                 Assert.Equal(image, device.Image);
                 Assert.Equal(26, device.Component);
                 Assert.True(device.Verified);

@@ -34,7 +34,6 @@ namespace Oca.HostInterface.Interfaces
     public enum SocketNetworkProtocolType
     {
         Tcp,
-        TCP = Tcp,
     }
 }
 

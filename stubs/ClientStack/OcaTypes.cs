@@ -91,8 +91,6 @@ namespace Oca.Occ.DataTypes
     public enum OcaStatus : byte
     {
         OK = 0,
-        OCA_OK = OK,
-        OCA_STATUS_OK = OK,
         ProcessingFailed = 10,
         OCA_STATUS_UNKNOWN_METHOD = 11,
     }

@@ -34,8 +34,6 @@ namespace Ixdalin.CAP.OCP.Data
     public enum OcpStatus : byte
     {
         OCP_OK = 0,
-        STATUS_OK = OCP_OK,
-        OCASTATUS_OK = OCP_OK,
         OCP_ERROR = 1,
     }
 

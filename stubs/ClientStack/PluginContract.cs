@@ -112,9 +112,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool
     public enum FirmwareUploadStatus
     {
         Uploading,
-        Upgrading = Uploading,
         Updated,
-        Done = Updated,
         Failed,
     }
 
