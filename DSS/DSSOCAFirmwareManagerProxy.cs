@@ -64,7 +64,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
             // The extended class ID must be the standard firmware manager ID with exactly one more
             // field, because method IDs below are built at that deeper level.
             Debug.Assert(DSSOCAFirmwareManagerClassID.StartsWith(OcaFirmwareManager.ClassID));
-            Debug.Assert((ushort)(DSSOCAFirmwareManagerClassID.FieldCount) == (ushort)(OcaFirmwareManager.ClassID.FieldCount) + 1);
+            Debug.Assert(DSSOCAFirmwareManagerClassID.FieldCount == OcaFirmwareManager.ClassID.FieldCount + 1);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
             OcaUint8[] rxParams;
             // The second argument is the parameter count, zero here since the parameter array is
             // empty.
-            OcaStatus ocaStatus = SendCommandWithResponse(methodID, (OcaUint8)0, new OcaUint8[0], out status, out rxParams);
+            OcaStatus ocaStatus = SendCommandWithResponse(methodID, 0, new OcaUint8[0], out status, out rxParams);
             if ((ocaStatus == OcaStatus.OK) && ((byte)status == 1))
             {
                 OcaUint8 tmp;
@@ -120,7 +120,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 writer.Write(imageSize, param, ref index);
                 OcaUint8 rxstatus;
                 OcaUint8[] rxParams;
-                status = SendCommandWithResponse(methodID, (OcaUint8)2, param, out rxstatus, out rxParams);
+                status = SendCommandWithResponse(methodID, 2, param, out rxstatus, out rxParams);
             }
             return status;
         }
@@ -142,7 +142,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 writer.Write(imageData.GetData(), param, ref index);
                 OcaUint8 rxstatus;
                 OcaUint8[] rxParams;
-                status = SendCommandWithResponse(methodID, (OcaUint8)2, param, out rxstatus, out rxParams);
+                status = SendCommandWithResponse(methodID, 2, param, out rxstatus, out rxParams);
             }
             return status;
         }
@@ -164,7 +164,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 writer.Write(crc.GetData(), param, ref index);
                 OcaUint8 rxstatus;
                 OcaUint8[] rxParams;
-                status = SendCommandWithResponse(methodID, (OcaUint8)1, param, out rxstatus, out rxParams);
+                status = SendCommandWithResponse(methodID, 1, param, out rxstatus, out rxParams);
             }
             return status;
         }
@@ -176,8 +176,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
             OcaUint8 status;
             OcaUint8[] rxParams;
             // The reply status byte is not checked here; only the transport status comes back.
-            OcaStatus stt = SendCommandWithResponse(methodID, (OcaUint8)0, new OcaUint8[0], out status, out rxParams);
-            return stt;
+            return SendCommandWithResponse(methodID, 0, new OcaUint8[0], out status, out rxParams);
         }
 
         public DSSOCAFirmwareManagerState GetState()
@@ -188,7 +187,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
             OcaUint8 status;
             OcaUint8[] rxParams;
-            OcaStatus ocaStatus = SendCommandWithResponse(methodID, (OcaUint8)0, new OcaUint8[0], out status, out rxParams);
+            OcaStatus ocaStatus = SendCommandWithResponse(methodID, 0, new OcaUint8[0], out status, out rxParams);
             // A state is read only when the call succeeded and the device reports one parameter;
             // otherwise Error is returned.
             if ((ocaStatus == OcaStatus.OK) && ((byte)status == 1))

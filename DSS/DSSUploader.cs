@@ -569,7 +569,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                         }
                         else
                         {
-                            OcfHostInterface.LogWarning("Firmware manager == NULL", new Object[] { });
+                            OcfHostInterface.LogWarning("Firmware manager == NULL");
                         }
 
                         // The host string is passed twice, as the address and as a second string
@@ -637,13 +637,13 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 {
                     m_ocpFirmwareManagerProxy.Dispose();
                     m_ocpFirmwareManagerProxy = null;
-                    OcfHostInterface.LogInfo("Waiting for reconnect", new Object[] { });
+                    OcfHostInterface.LogInfo("Waiting for reconnect");
 
                     m_uploadState = UploadState.WaitingForReconnect;
                 }
                 else if (DSSFirmwareManagerProxy.DSS_DEVICE_MODE.DSS_BOOTLOADER_MODE == dssMode)
                 {
-                    OcfHostInterface.LogInfo("Device already in bootloader mode, continue uploading", new Object[] { });
+                    OcfHostInterface.LogInfo("Device already in bootloader mode, continue uploading");
                     m_uploadState = UploadState.StartComponentUpdate;
                     NotifyUploadStatus(FirmwareUploadStatus.Uploading);
                     // Cleared in every branch that continues, so StartedUpInBootloader is never
@@ -672,14 +672,14 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 // mode fails.
                 if (DSSDeviceMode.DSS_APPLICATION_MODE == dssMode)
                 {
-                    OcfHostInterface.LogInfo("Device is in application mode, continue uploading", new Object[] { });
+                    OcfHostInterface.LogInfo("Device is in application mode, continue uploading");
                     m_bStartedUpInBootloader = false;
                     m_uploadState = UploadState.StartComponentUpdate;
                     NotifyUploadStatus(FirmwareUploadStatus.Uploading);
                 }
                 else if (DSSDeviceMode.DSS_BOOTLOADER_MODE == dssMode)
                 {
-                    OcfHostInterface.LogInfo("Device already in bootloader mode, continue uploading", new Object[] { });
+                    OcfHostInterface.LogInfo("Device already in bootloader mode, continue uploading");
                     m_uploadState = UploadState.StartComponentUpdate;
                     NotifyUploadStatus(FirmwareUploadStatus.Uploading);
                     m_bStartedUpInBootloader = false;
@@ -794,7 +794,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 Debug.Assert(OcaSessionID.Invalid != m_ocaSessionID);
 
                 UInt32 imageSize = (UInt32)m_data.Length;
-                OcaStatus ocaStatus = m_ocaFirmwareManagerProxy.BeginDSSImageUpdate((OcaComponent)ComponentType, (OcaUint32)imageSize);
+                OcaStatus ocaStatus = m_ocaFirmwareManagerProxy.BeginDSSImageUpdate((OcaComponent)ComponentType, imageSize);
 
                 if (OcaStatus.OK == ocaStatus)
                 {
@@ -969,7 +969,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
                     m_packetNumber++;
 
-                    OcaStatus ocaStatus = m_ocaFirmwareManagerProxy.AddDSSImageData((OcaUint32)m_packetNumber, new OcaBlob(bytesToSend));
+                    OcaStatus ocaStatus = m_ocaFirmwareManagerProxy.AddDSSImageData(m_packetNumber, new OcaBlob(bytesToSend));
 
                     if (OcaStatus.OK != ocaStatus)
                     {
@@ -1123,7 +1123,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                 else
                 {
                     m_uploadState = UploadState.WaitForStateOperational;
-                    OcfHostInterface.LogInfo("Changing State to Operational ", new Object[] { });
+                    OcfHostInterface.LogInfo("Changing State to Operational ");
                 }
             }
             else if (FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase) ||

@@ -142,9 +142,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 
             var method = new OcpMethodID(OKPFIRMWAREMANAGER_CLASSID, OKPFIRMWAREMANAGER_BEGINOKPCOMPONENTUPDATE_METHODID);
             // The response data is discarded and only the status decides the result.
-            OcpStatus status = SendCommandWithResponse(method, commandData, out responseData);
-
-            return status;
+            return SendCommandWithResponse(method, commandData, out responseData);
         }
 
         /// <summary>
@@ -163,7 +161,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             using (var writer = new NetworkBinaryWriter(commandData))
             {
                 writer.Write((byte)0x03);
-                writer.Write((uint)id);
+                writer.Write(id);
                 // The length is written as 16 bits, so a payload of 65536 bytes or more is
                 // recorded with a truncated length while the full data is still sent.
                 writer.Write((ushort)data.Length);
@@ -193,7 +191,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             using (var writer = new NetworkBinaryWriter(commandData))
             {
                 writer.Write((byte)0x01);
-                writer.Write((uint)crc);
+                writer.Write(crc);
             }
 
             var method = new OcpMethodID(OKPFIRMWAREMANAGER_CLASSID, OKPFIRMWAREMANAGER_VERIFYOKPIMAGE_METHODID);

@@ -17,16 +17,16 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
         /// <summary>
         /// Commands
         /// </summary>
-        private static OcaUint16 START_OKP_IMAGE_UPDATE = (OcaUint16)70;
+        private static OcaUint16 START_OKP_IMAGE_UPDATE = 70;
         /// <summary>
         /// These method indexes match the IDs used by OKPFirmwareManagerProxy, so both protocols
         /// address the same commands.
         /// </summary>
-        private static OcaUint16 BEGIN_OKP_ACTIVE_IMAGE_UPDATE = (OcaUint16)71;
-        private static OcaUint16 ADD_OKP_IMAGE_DATA = (OcaUint16)72;
-        private static OcaUint16 VERIFY_OKP_IMAGE_DATA = (OcaUint16)73;
-        private static OcaUint16 END_OKP_IMAGE_UPDATE = (OcaUint16)74;
-        private static OcaUint16 GET_OKP_STATE = (OcaUint16)75;
+        private static OcaUint16 BEGIN_OKP_ACTIVE_IMAGE_UPDATE = 71;
+        private static OcaUint16 ADD_OKP_IMAGE_DATA = 72;
+        private static OcaUint16 VERIFY_OKP_IMAGE_DATA = 73;
+        private static OcaUint16 END_OKP_IMAGE_UPDATE = 74;
+        private static OcaUint16 GET_OKP_STATE = 75;
 
 
         #region OKP OCA FirmwareManager classID (1.3.3.41008)
@@ -61,7 +61,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             var methodId = new OcaMethodID(OKPOCAFirmwareManagerClassID.FieldCount, START_OKP_IMAGE_UPDATE);
             OcaUint8 status;
             OcaUint8[] response;
-            OcaStatus retVal = SendCommandWithResponse(methodId, (OcaUint8)0x00, new OcaUint8[] { }, out status, out response);
+            OcaStatus retVal = SendCommandWithResponse(methodId, 0x00, new OcaUint8[] { }, out status, out response);
 
             // The device mode is parsed only when the call succeeds and the returned status byte
             // is 0x01; otherwise OKP_ERROR_MODE is returned.
@@ -71,7 +71,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 int index = 0;
                 // The reader is per session and may be null, in which case the error default is
                 // kept.
-                var reader = ((OcaCommandHandler)OcaCommandHandlerController.Instance).GetReader(SessionID);
+                var reader = OcaCommandHandlerController.Instance.GetReader(SessionID);
                 if (reader != null && reader.Read(response, ref index, out statusCode))
                 {
                     okpReturnStatus = (OkpDeviceMode)(Byte)statusCode;
@@ -93,7 +93,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             OcaStatus retVal = OcaStatus.ProcessingFailed;
             var methodId = new OcaMethodID(OKPOCAFirmwareManagerClassID.FieldCount, BEGIN_OKP_ACTIVE_IMAGE_UPDATE);
             int index = 0;
-            var writer = ((OcaCommandHandler)OcaCommandHandlerController.Instance).GetWriter(SessionID);
+            var writer = OcaCommandHandlerController.Instance.GetWriter(SessionID);
             
             
             if (writer != null)
@@ -121,7 +121,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             OcaStatus retVal = OcaStatus.ProcessingFailed;
             var methodId = new OcaMethodID(OKPOCAFirmwareManagerClassID.FieldCount, ADD_OKP_IMAGE_DATA);
             int index = 0;
-            var writer = ((OcaCommandHandler)OcaCommandHandlerController.Instance).GetWriter(SessionID);
+            var writer = OcaCommandHandlerController.Instance.GetWriter(SessionID);
 
             if (writer != null)
             {
@@ -148,7 +148,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             OcaStatus retVal = OcaStatus.ProcessingFailed;
             var methodId = new OcaMethodID(OKPOCAFirmwareManagerClassID.FieldCount, VERIFY_OKP_IMAGE_DATA);
             int index = 0;
-            var writer = ((OcaCommandHandler)OcaCommandHandlerController.Instance).GetWriter(SessionID);
+            var writer = OcaCommandHandlerController.Instance.GetWriter(SessionID);
 
             if (writer != null)
             {
@@ -174,8 +174,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             OcaUint8 status;
             OcaUint8[] response;
             // Unlike the OCP variant, this waits for a response and returns its status.
-            OcaStatus retVal = SendCommandWithResponse(methodId, 0x00, new OcaUint8[] { }, out status, out response);
-            return retVal;
+            return SendCommandWithResponse(methodId, 0x00, new OcaUint8[] { }, out status, out response);
         }
 
         /// <summary>
@@ -188,7 +187,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             var methodId = new OcaMethodID(OKPOCAFirmwareManagerClassID.FieldCount, GET_OKP_STATE);
             OcaUint8 status;
             OcaUint8[] response;
-            OcaStatus retVal = SendCommandWithResponse(methodId, (OcaUint8)0x00, new OcaUint8[] {}, out status, out response);
+            OcaStatus retVal = SendCommandWithResponse(methodId, 0x00, new OcaUint8[] {}, out status, out response);
 
             // Falls back to Error unless the call returns OK with status byte 0x01 and the first
             // response field can be read.
@@ -196,7 +195,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             {
                 OcaUint8 statusCode;
                 int index = 0;
-                var reader = ((OcaCommandHandler)OcaCommandHandlerController.Instance).GetReader(SessionID);
+                var reader = OcaCommandHandlerController.Instance.GetReader(SessionID);
                 if (reader != null && reader.Read(response, ref index, out statusCode))
                 {
                     okpReturnStatus = (OKPOCAFirmwareManagerState)(Byte)statusCode;

@@ -428,7 +428,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                         // here, at the start of the run, and the Finished state or Dispose removes
                         // them.
                         OcpCommandHandlerController.Instance.ConnectionLost += OnOcpConnectionLost;
-                        ((OcaCommandHandler)OcaCommandHandlerController.Instance).ConnectionLost += OnOcaConnectionLost;
+                        OcaCommandHandlerController.Instance.ConnectionLost += OnOcaConnectionLost;
                         m_waitForReconfirmSent = 0;
                         if (null != m_firmwareUploadManager)
                         {
@@ -487,7 +487,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 
                     case UploadState.Finished:
                         OcpCommandHandlerController.Instance.ConnectionLost -= OnOcpConnectionLost;
-                        ((OcaCommandHandler)OcaCommandHandlerController.Instance).ConnectionLost -= OnOcaConnectionLost;
+                        OcaCommandHandlerController.Instance.ConnectionLost -= OnOcaConnectionLost;
                         if (null != m_firmwareUploadManager)
                         {
                             m_firmwareUploadManager.DeviceDiscovered -= OnDeviceDiscovered;
@@ -522,7 +522,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     if (disposing)
                     {
                         OcpCommandHandlerController.Instance.ConnectionLost -= OnOcpConnectionLost;
-                        ((OcaCommandHandler)OcaCommandHandlerController.Instance).ConnectionLost -= OnOcaConnectionLost;
+                        OcaCommandHandlerController.Instance.ConnectionLost -= OnOcaConnectionLost;
                         if (null != m_firmwareUploadManager)
                         {
                             m_firmwareUploadManager.DeviceDiscovered -= OnDeviceDiscovered;
@@ -655,7 +655,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
 
                     if (OcaSessionID.Invalid != m_ocaSessionID)
                     {
-                        OcfHostInterface.LogInfo("Connected to {0}:{1} secure {2} (session = {3})", HostOrIpAddress, Port, Secure, m_ocaSessionID.ToString());
+                        OcfHostInterface.LogInfo("Connected to {0}:{1} secure {2} (session = {3})", HostOrIpAddress, Port, Secure, m_ocaSessionID);
                         m_uploadState = UploadState.Starting;
                     }
                     else if (m_firmwareUploadManager != null)
@@ -681,7 +681,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
             {
                 m_bFailed = true;
                 m_uploadState = UploadState.Finished;
-                OcfHostInterface.LogError("Could not connect to upload {0} on {1}:{2}", (OmneoComponent)(ushort)ComponentType, HostOrIpAddress, Port);
+                OcfHostInterface.LogError("Could not connect to upload {0} on {1}:{2}", (OmneoComponent)ComponentType, HostOrIpAddress, Port);
             }
         }
 
@@ -885,7 +885,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                 Debug.Assert(OcaSessionID.Invalid != m_ocaSessionID);
 
                 // Execute the OKP Image Update
-                var result = m_ocaFirmwareManagerProxy.BeginOKPImageUpdate((OcaComponent)(ushort)ComponentType);
+                var result = m_ocaFirmwareManagerProxy.BeginOKPImageUpdate((OcaComponent)ComponentType);
                 if (result == OcaStatus.OK)
                 {
                     OcfHostInterface.LogInfo("BeginOKPComponentUpdate sent successfully for {0}", ComponentType);
@@ -1054,7 +1054,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.Okp
                     Array.Copy(m_data, m_bytesSent, a_dataBuffer, 0, m_bytesToSend);
 
                     m_packetNumber++;
-                    OcaStatus a_sendResult = m_ocaFirmwareManagerProxy.AddOKPImageData((OcaUint32)m_packetNumber, new OcaBlob(a_dataBuffer));
+                    OcaStatus a_sendResult = m_ocaFirmwareManagerProxy.AddOKPImageData(m_packetNumber, new OcaBlob(a_dataBuffer));
 
                     if (OcaStatus.OK != a_sendResult)
                     {
