@@ -58,8 +58,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
         /// </summary>
         private const Int32 WAIT_RECEIVED_TIME_OUT = 20000; // 20 seconds
         /// <summary>
-        /// Declared but never read by the shown steps. m_startAddImageDataCommandTime is only ever
-        /// reset.
+        /// Declared but never read. m_startAddImageDataCommandTime is only ever reset.
         /// </summary>
         private const Int32 ADD_DATA_TIME_OUT = 600000; // 600 seconds
         private const Int32 WAIT_OPERATIONAL_TIME_OUT = 300000; // 300 seconds
@@ -574,9 +573,9 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
 
                         // The host string is passed twice, as the address and as a second string
                         // argument.
-                        Oca.Ocf.OcaConnectParameters connectparamters = new Oca.Ocp1.Ocp1ConnectParameters(new OcaString(HostOrIpAddress), new OcaUint16((UInt16)Port), Oca.HostInterface.Interfaces.SocketNetworkProtocolType.Tcp, ocp1ServiceBrowser, new OcaString(HostOrIpAddress), new OcaBoolean(Secure), new OcaString(localPskIdentity));
+                        Oca.Ocf.OcaConnectParameters connectParameters = new Oca.Ocp1.Ocp1ConnectParameters(new OcaString(HostOrIpAddress), new OcaUint16((UInt16)Port), Oca.HostInterface.Interfaces.SocketNetworkProtocolType.Tcp, ocp1ServiceBrowser, new OcaString(HostOrIpAddress), new OcaBoolean(Secure), new OcaString(localPskIdentity));
 
-                        m_ocaSessionID = OcaCommandHandlerController.Instance.Connect(FirmwareUploadManagerHelpers.FWUT_OCA_NETWORK_ONO, connectparamters);
+                        m_ocaSessionID = OcaCommandHandlerController.Instance.Connect(FirmwareUploadManagerHelpers.FWUT_OCA_NETWORK_ONO, connectParameters);
 
                         if (OcaSessionID.Invalid != m_ocaSessionID)
                         {
@@ -647,7 +646,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                     m_uploadState = UploadState.StartComponentUpdate;
                     NotifyUploadStatus(FirmwareUploadStatus.Uploading);
                     // Cleared in every branch that continues, so StartedUpInBootloader is never
-                    // true in the shown code.
+                    // true.
                     m_bStartedUpInBootloader = false;
                 }
                 else
@@ -1023,8 +1022,7 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
                     {
                         m_bytesSent += (Int32)m_bytesToSend;
 
-                        // Maps the bytes sent onto 0..80. For example, 512 of 1024 bytes gives 40,
-                        // assuming CalculateProgress scales linearly.
+                        // Maps the bytes sent onto 0..80. For example, 512 of 1024 bytes gives 40.
                         NotifyUploadProgress(ProgressCalculator.CalculateProgress(0.0, DATA_TRANSPORT_PROGRESS_PART, m_bytesSent, m_data.Length));
                         
                         // An exact match is needed. Every packet is clamped to the remaining byte
@@ -1297,8 +1295,8 @@ namespace Ixdalin.Omneo.FirmwareUploadTool.Upload.DSS
             m_bStartedUpInBootloader = false;
 
             // The status is reported a second time only for APPLICATION_DSP when its numeric value
-            // is 320.
-            if (bNotifyAgain && ((Int32)ComponentType == 320))
+            // is that of the DSS client component.
+            if (bNotifyAgain && ((Int32)ComponentType == (Int32)ExtendedOcpComponent.DSSClient))
             {
                 if (m_bFailed)
                 {
